@@ -62,7 +62,7 @@ public sealed class OpenGlChartView : UserControl {
         var stackedLabels = new FlowLayoutPanel { Dock = DockStyle.Left, AutoSize = true, WrapContents = false, Padding = new Padding(8, 9, 0, 0), BackColor = Color.FromArgb(31, 39, 50) };
         stackedLabels.Controls.AddRange([_xLabel, _yLabel, _zLabel]);
         _title = new Label { Text = _data.Title, Dock = DockStyle.Fill, ForeColor = Color.White, Font = new Font("Segoe UI", 11, FontStyle.Bold), TextAlign = ContentAlignment.MiddleCenter, BackColor = Color.FromArgb(31, 39, 50) };
-        var controls = new Panel { Dock = DockStyle.Top, Height = 112, BackColor = Color.FromArgb(31, 39, 50) };
+        var controls = new Panel { Dock = DockStyle.Top, Height = 172, BackColor = Color.FromArgb(31, 39, 50) };
         controls.Controls.Add(axisBar);
         controls.Controls.Add(stackedLabels);
         controls.Controls.Add(_title);
