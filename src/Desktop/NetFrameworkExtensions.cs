@@ -18,7 +18,6 @@ internal static class NetFrameworkExtensions
         /// <summary>Mono's TextBox has no cue banner, so the placeholder is kept as the box's accessible name.</summary>
         public string PlaceholderText
         {
-            get => textBox.AccessibleName;
             set => textBox.AccessibleName = value;
         }
     }

@@ -7,7 +7,7 @@ namespace OpenTK.GLControl;
 /// <summary>The context that a <see cref="GLControl"/> asks for.</summary>
 public sealed class GLControlSettings
 {
-    public Version APIVersion { get; set; } = new(3, 3);
+    public Version? APIVersion { get; set; }
 
     public OpenTK.Windowing.Common.ContextAPI API { get; set; }
 
