@@ -27,6 +27,7 @@ public class ChartTests
     {
         OpenGlChartData valid = Chart("Valid", 2, 2);
         OpenGlChartSeries series = valid.Series[0];
+        new OpenGlChartView(valid).Dispose();
         OpenGlChartData[] invalid =
         [
             valid with { Title = " " },
