@@ -17,9 +17,17 @@ public class ChartTests
         Assert.Equal(["3D Chart", "PNG Export", "About"], Ui.All(form).OfType<TabPage>().Select(page => page.Text));
         Assert.All(new[] { "Hill survey", "X: East (m)", "Y: North (m)", "Z: Height (m)" }, text => Ui.Find<Label>(form, text));
         Assert.All(new[] { "Front", "Back", "Left", "Right", "Top", "Bottom" }, text => Assert.True(Ui.Find<Button>(form, text).Visible));
-        Assert.Single(Ui.All(form), control => control.GetType().Name == "OrientationCubeControl");
+        Control cube = Ui.All(form).Single(control => control.GetType().Name == "OrientationCubeControl");
         Ui.Render(form);
         Assert.Empty(_failures);
+
+        // Seen from the top, the cube's top face is one plain area: no edge and no face behind it crosses it above the labels.
+        Ui.Find<Button>(form, "Top").PerformClick();
+        using Bitmap picture = new(cube.Width, cube.Height);
+        cube.DrawToBitmap(picture, cube.ClientRectangle);
+        Assert.All(
+            from x in Enumerable.Range(cube.Width / 2 - 2, 13) from y in Enumerable.Range(cube.Height / 2 - 9, 2) select picture.GetPixel(x, y),
+            pixel => Assert.Equal(Color.FromArgb(70, 104, 145).ToArgb(), pixel.ToArgb()));
     }
 
     [Fact]
@@ -142,6 +150,23 @@ public class ChartTests
         Assert.Equal($"Saved {4096:N0} × {2304:N0} PNG to {path}.png", status);
         using Image image = Image.FromFile(path + ".png");
         Assert.Equal(new Size(4096, 2304), image.Size);
+    }
+
+    [Fact]
+    public void The_PNG_shows_a_legend_row_for_each_series_and_paints_near_surface_cells_over_far_ones()
+    {
+        // Seen from the front, the near cell (heights 0 to 10, green 175) hides the far one (10 to 5, green 195) where they overlap.
+        OpenGlChartPoint[] cells = [new(0, 0, 0, false), new(1, 0, 0, false), new(0, 1, 10, false), new(1, 1, 10, false), new(0, 2, 5, false), new(1, 2, 5, false)];
+        OpenGlChartSeries[] series = [.. new[] { Color.Teal, Color.Orange, Color.Magenta }.Select(color => new OpenGlChartSeries(color.Name, cells, color, false))];
+        string path = Path.Combine(Ui.TempFolder(), "cells.png");
+
+        OpenGlChartPngExporter.Export(path, 1200, 800, new OpenGlChartData("Cells", "X", "Y", "Z", series, 3, 2), new OpenGlCameraState(0, 0, 1, 0, 0));
+
+        using Bitmap image = new(path);
+        Assert.InRange(image.GetPixel(600, 284).G, 170, 180);
+        Assert.Contains(
+            from x in Enumerable.Range(0, 1200) from y in Enumerable.Range(716, 84) select image.GetPixel(x, y).ToArgb(),
+            pixel => pixel == Color.Magenta.ToArgb());
     }
 
     [Fact]

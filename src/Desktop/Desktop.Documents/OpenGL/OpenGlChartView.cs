@@ -71,7 +71,7 @@ public sealed class OpenGlChartView : UserControl {
         _xLabel.Tag = _data.XAxisLabel; _yLabel.Tag = _data.YAxisLabel; _zLabel.Tag = _data.ZAxisLabel;
         UpdateAxisLabels();
 
-        _gl.Load += (_, _) => InitializeOpenGl();
+        _gl.Load += (_, _) => Render();
         _gl.Paint += (_, _) => Render();
         _gl.Resize += (_, _) => _gl.Invalidate();
         _gl.MouseEnter += (_, _) => _gl.Focus();
@@ -368,11 +368,11 @@ public sealed class OpenGlChartView : UserControl {
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
             e.Graphics.Clear(BackColor);
             var (yaw, pitch) = _getCamera();
-            var cube = CubePoints(yaw, pitch);
+            var cube = CubePoints(yaw, pitch, out var depths);
             using var edge = new Pen(Color.Gainsboro, 2);
             using var fill = new SolidBrush(Color.FromArgb(70, 104, 145));
             using var shade = new SolidBrush(Color.FromArgb(46, 60, 78));
-            foreach (var face in new[] { new[] { 0, 1, 2, 3 }, new[] { 4, 5, 6, 7 }, new[] { 0, 1, 5, 4 }, new[] { 1, 2, 6, 5 }, new[] { 2, 3, 7, 6 }, new[] { 3, 0, 4, 7 } }.OrderByDescending(indices => indices.Average(index => cube[index].Y))) {
+            foreach (var face in new[] { new[] { 0, 1, 3, 2 }, new[] { 4, 5, 7, 6 }, new[] { 0, 1, 5, 4 }, new[] { 1, 3, 7, 5 }, new[] { 3, 2, 6, 7 }, new[] { 2, 0, 4, 6 } }.OrderByDescending(indices => indices.Average(index => depths[index]))) {
                 var points = face.Select(index => cube[index]).ToArray();
                 e.Graphics.FillPolygon(fill, points); e.Graphics.DrawPolygon(edge, points);
             }
@@ -398,8 +398,9 @@ public sealed class OpenGlChartView : UserControl {
             base.OnMouseUp(e);
             if (e.Button != MouseButtons.Middle) return; _dragging = false; Capture = false;
         }
-        private PointF[] CubePoints(double yaw, double pitch) {
+        private PointF[] CubePoints(double yaw, double pitch, out double[] depths) {
             var result = new PointF[8];
+            depths = new double[8];
             for (var i = 0; i < 8; i++) {
                 var x = (i & 1) == 0 ? -1 : 1;
                 var y = (i & 2) == 0 ? -1 : 1;
@@ -408,7 +409,8 @@ public sealed class OpenGlChartView : UserControl {
                 var ry = x * Math.Sin(yaw) + y * Math.Cos(yaw);
                 var tilted = ry * Math.Sin(pitch) + z * Math.Cos(pitch);
                 var depth = ry * Math.Cos(pitch) - z * Math.Sin(pitch);
-                var perspective = 1.2 / Math.Max(.3, 2.6 - depth * .25);
+                var perspective = 1.2 / Math.Max(.3, 2.6 + depth * .25);
+                depths[i] = depth;
                 result[i] = new PointF(Width / 2f + (float)(rx * 28 * perspective), Height / 2f - (float)(tilted * 28 * perspective));
             }
             return result;

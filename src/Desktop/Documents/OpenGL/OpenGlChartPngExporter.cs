@@ -27,7 +27,6 @@ public static class OpenGlChartPngExporter
                 "Choose an existing folder for the PNG export.");
         }
         using Bitmap bitmap = new(width, height, PixelFormat.Format32bppArgb);
-        bitmap.SetResolution(300f, 300f);
         using (Graphics graphics = Graphics.FromImage(bitmap))
         {
             graphics.Clear(Color.White);
@@ -41,6 +40,7 @@ public static class OpenGlChartPngExporter
             graphics.ScaleTransform(scale, scale);
             DrawChart(graphics, data, camera);
         }
+        bitmap.SetResolution(300f, 300f);
         bitmap.Save(path, ImageFormat.Png);
     }
 
@@ -141,13 +141,14 @@ public static class OpenGlChartPngExporter
             $"Y: {data.YAxisLabel}", axisFont, yPen.Brush, new PointF(430, 735));
         graphics.DrawString(
             $"Z: {data.ZAxisLabel}", axisFont, zPen.Brush, new PointF(800, 735));
+        float legendX = 84;
         float legendY = 765;
         foreach (OpenGlChartSeries series in data.Series.Take(6))
         {
             using SolidBrush marker = new(series.Color);
             graphics.FillEllipse(
                 marker,
-                84,
+                legendX,
                 legendY,
                 12,
                 12);
@@ -155,8 +156,13 @@ public static class OpenGlChartPngExporter
                 series.Name,
                 labelFont,
                 textBrush,
-                new PointF(103, legendY - 2));
+                new PointF(legendX + 19, legendY - 2));
             legendY += 18;
+            if (legendY > 783)
+            {
+                legendX += 350;
+                legendY = 765;
+            }
         }
         List<(double Depth, PointF[] Polygon, Color Color)> surfaceFaces = [];
         foreach (OpenGlChartSeries series in data.Series)
@@ -204,7 +210,7 @@ public static class OpenGlChartPngExporter
                 }
             }
         }
-        foreach (var face in surfaceFaces.OrderBy(item => item.Depth))
+        foreach (var face in surfaceFaces.OrderByDescending(item => item.Depth))
         {
             PointF[] polygon = face.Polygon;
             using SolidBrush fill = new(face.Color);
