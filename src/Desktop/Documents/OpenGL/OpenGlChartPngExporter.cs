@@ -57,11 +57,8 @@ public static class OpenGlChartPngExporter
             Normalize(point.Y, minY, maxY),
             Normalize(point.Z, minZ, maxZ));
 
-        PointF Project(double nx, double ny, double nz)
+        PointF Project(double x, double y, double z)
         {
-            double x = nx;
-            double y = ny;
-            double z = nz;
             double cosYaw = Math.Cos(camera.Yaw);
             double sinYaw = Math.Sin(camera.Yaw);
             double cosPitch = Math.Cos(camera.Pitch);
